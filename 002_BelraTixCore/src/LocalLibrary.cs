@@ -182,7 +182,7 @@ public sealed class LocalLibrary
             : [ContentHash(jpeg), originalHash], sender));
         // No mark is applied here even with a sender; ShouldBeMarked is true for any sender, so
         // the next LoadAll checks and applies it.
-        return new LocalPhoto(id, createdAt, path, ThumbPath(id), archived, FileMissing: false, IsFile: false, OriginalName: null, Sender: sender, MarkFailed: false);
+        return new LocalPhoto(id, createdAt, path, ThumbPath(id), archived, FileMissing: false, IsFile: false, DisplayName: null, Sender: sender, Unmarked: false);
     }
 
     /// <summary>Keeps a file under its sanitized name in its kind's sub-folder, with a thumbnail.</summary>
@@ -208,7 +208,7 @@ public sealed class LocalLibrary
         // ShouldBeMarked holds for every incoming file and not for a local import.
         WriteMeta(id, new Meta(createdAt, false, stored, "file", [ContentHash(data)], sender,
             fromAnotherDevice ? true : null, incoming ? null : true));
-        return new LocalPhoto(id, createdAt, path, ThumbPath(id), Archived: false, FileMissing: false, IsFile: true, OriginalName: Path.GetFileName(stored), Sender: sender, MarkFailed: markMissing);
+        return new LocalPhoto(id, createdAt, path, ThumbPath(id), Archived: false, FileMissing: false, IsFile: true, DisplayName: Path.GetFileName(stored), Sender: sender, Unmarked: markMissing);
     }
 
     /// <summary>Lists the items, newest first. With <paramref name="prune"/>, items whose files are gone are dropped from the metadata, unless the folder looks replaced or lost; MoveTo reads without pruning.</summary>
@@ -279,9 +279,9 @@ public sealed class LocalLibrary
                 Archived: meta.Archived,
                 FileMissing: missing,
                 IsFile: file,
-                OriginalName: file ? Path.GetFileName(meta.FileName) : null,
+                DisplayName: file ? Path.GetFileName(meta.FileName) : null,
                 Sender: meta.Sender,
-                MarkFailed: markFailed));
+                Unmarked: markFailed));
         }
         // The owner is told which items were pruned.
         if (forgotten.Count > 0)

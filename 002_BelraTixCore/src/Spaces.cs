@@ -179,7 +179,7 @@ public sealed class Spaces
             invite.SpaceId, invite.Key);
         var api = new SyncApi(invite.Server, account?.Token);
         var joined = await api.JoinWorkspace(invite.SpaceId, invite.Secret,
-            NameToUse(memberName), _deviceName, account?.Proof);
+            NameToUse(memberName), _deviceName, account?.SealedKey);
         MemberName = NameToUse(memberName);
         var entry = WorkspaceEntry.From(
             new Credentials(invite.Server, joined.SpaceId, joined.DeviceId,

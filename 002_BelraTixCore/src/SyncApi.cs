@@ -335,7 +335,8 @@ public sealed class SyncApi
             : null;
         // A date in the past means no wait.
         if (retryAfter < TimeSpan.Zero) retryAfter = TimeSpan.Zero;
-        throw new HttpFailure((int)response.StatusCode, code) { RetryAfter = retryAfter };
+        throw new HttpFailure((int)response.StatusCode, code!,
+            $"The server answered with an error ({(int)response.StatusCode}).") { RetryAfter = retryAfter };
     }
 
     public sealed record CreatedSpace(Guid SpaceId, Guid DeviceId, string DeviceToken, DateTimeOffset PairingExpiresAt);
