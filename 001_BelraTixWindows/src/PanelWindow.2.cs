@@ -18,7 +18,7 @@ namespace BelraTix.Windows;
 
 public partial class PanelWindow : Window
 {
-    private readonly Dictionary<HotKeyAction, (Border pill, TextBlock key, Button clear)> _capsules = new();
+    private readonly Dictionary<HotKeyAction, (Border Box, TextBlock Text, Button Button)> _capsules = new();
     private HashSet<Guid> _marqueeBase = new();
     private readonly DispatcherTimer _scrollTimer = new() { Interval = TimeSpan.FromMilliseconds(30) };
 
@@ -51,7 +51,7 @@ public partial class PanelWindow : Window
         spaces.EngineAdded += engine => engine.Changed += Render;
         spaces.Changed += () => { ResetForSpace(); Render(); };
         spaces.Notice += text => ShowToast(text);
-        spaces.JoinedElsewhere += text => ShowToast(text, joined: true);
+        spaces.JoinedElsewhere += text => ShowToast(text, ok: true);
 
         _toastTimer.Tick += (_, _) => { _toastTimer.Stop(); Fade(Toast, false, 0); };
         _copiedTimer.Tick += (_, _) => { _copiedTimer.Stop(); SetCopied(false); };
@@ -120,7 +120,7 @@ public partial class PanelWindow : Window
         if (_engine.JustPaired)
         {
             _engine.AcknowledgePairing();
-            ShowToast(L.T("Phone Paired"), joined: true);
+            ShowToast(L.T("Phone Paired"), ok: true);
         }
         Render();
 
@@ -165,7 +165,7 @@ public partial class PanelWindow : Window
         }
         if (page == "multi")
         {
-            BeginSelecting(marquee: false);
+            BeginSelecting(seed: false);
             // Preselects up to the first three visible items.
             foreach (LocalPhoto p in Visible.Take(3)) _multi.Add(p.Id);
         }
@@ -232,7 +232,7 @@ public partial class PanelWindow : Window
         }
 
         // Item shortcuts work only on the home page of a paired engine.
-        if (_page != Page.Home || _engine.Phase != Phase.Paired) return;
+        if (_page != Page.Home || _engine.Phase != Phase.Ready) return;
 
         if (command && e.Key == Key.Z && _pending.Count > 0)
         {
@@ -313,7 +313,7 @@ public partial class PanelWindow : Window
 
     private void Render()
     {
-        bool pairing = _engine.Phase != Phase.Paired;
+        bool pairing = _engine.Phase != Phase.Ready;
         Shown(PairingPage, pairing);
         Shown(HomePage, !pairing && _page == Page.Home);
         Shown(SettingsPage, !pairing && _page == Page.Settings);

@@ -14,7 +14,7 @@ public partial class PanelWindow : Window
     /// until the account is paired.</summary>
     public async Task UploadClipboard()
     {
-        if (_engine.Phase != Phase.Paired) { ShowPanel(); return; }
+        if (_engine.Phase != Phase.Ready) { ShowPanel(); return; }
         await Paste();
     }
 
@@ -24,11 +24,11 @@ public partial class PanelWindow : Window
         // An empty list returns before the wait, so the panel is not opened.
         if (paths.Count == 0) return;
         // A shortcut on the first login can fire before this account is wired.
-        for (var waited = 0; waited < 50 && _engine.Phase == Phase.NotSetUp; waited++)
+        for (var waited = 0; waited < 50 && _engine.Phase == Phase.Starting; waited++)
             await System.Threading.Tasks.Task.Delay(200);
         // After at most 50 waits of 200 ms (about 10 s), any phase but Paired opens the panel
         // instead of importing.
-        if (_engine.Phase != Phase.Paired) { ShowPanel(); return; }
+        if (_engine.Phase != Phase.Ready) { ShowPanel(); return; }
         await ImportFiles(paths);
     }
 
@@ -145,9 +145,9 @@ public partial class PanelWindow : Window
                 Switch(on, value => { StopRecording(); keys.SetOn(value); RenderSettings(); },
                     L.T("Use Keyboard Shortcuts")), null, false),
         };
-        rows.Add(ShortcutRow(HotKeyAction.Panel, "panel", L.T("Open BelraTix"), on));
+        rows.Add(ShortcutRow(HotKeyAction.Open, "panel", L.T("Open BelraTix"), on));
         rows.Add(ShortcutRow(HotKeyAction.CopyLatest, "copy", L.T("Copy Latest Item"), on));
-        rows.Add(ShortcutRow(HotKeyAction.UploadFiles, "upload", L.T("Upload Files"), on));
+        rows.Add(ShortcutRow(HotKeyAction.Upload, "upload", L.T("Upload Files"), on));
         rows.Add(ShortcutRow(HotKeyAction.UploadClipboard, "clipboard", L.T("Upload Clipboard Item"), on));
         return Group(L.T("Keyboard Shortcuts"), null, rows.ToArray());
     }
@@ -519,7 +519,7 @@ public partial class PanelWindow : Window
         var items = Visible;
         // The viewer closes itself when the page leaves Home, the account is not paired or nothing
         // is selected.
-        if (_page != Page.Home || _engine.Phase != Phase.Paired || Selected is not { } photo)
+        if (_page != Page.Home || _engine.Phase != Phase.Ready || Selected is not { } photo)
         {
             CloseViewer();
             return;

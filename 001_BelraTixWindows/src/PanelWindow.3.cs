@@ -198,16 +198,17 @@ public partial class PanelWindow : Window
     // enabled for missing files.
     bool local = !photo.FileMissing;
     ContextMenu menu = new();
+    cf items = new() { sx = this, photo = photo };
     MenuItem item(string label, string glyph, Action action, Brush accent = null, bool enabled = true)
     {
-      return MenuItem(label, glyph, action, accent: accent, enabled: enabled);
+      return items.sy(label, glyph, action, color: accent, enabled: enabled);
     }
     menu.Items.Add(item(L.T("View Full Size"), "openout", () => ViewFullSize(photo)));
-    menu.Items.Add(item(L.T("Copy"), "copy", () => { Copy(photo); }, enabled: local));
-    menu.Items.Add(item(L.T("Share"), "share", () => { Share(photo); }, enabled: local));
-    menu.Items.Add(item(L.T("Show in File Explorer"), "folder", () => RevealInExplorer(photo), enabled: local));
+    menu.Items.Add(item(L.T("Copy"), "copy", () => { CopyAndSay(photo); }, enabled: local));
+    menu.Items.Add(item(L.T("Share"), "share", () => { ShareFiles([photo]); }, enabled: local));
+    menu.Items.Add(item(L.T("Show in File Explorer"), "folder", () => Reveal(photo), enabled: local));
     menu.Items.Add(new Separator());
-    menu.Items.Add(item(L.T("Delete"), "trash", () => Delete(photo), (Brush)FindResource("Red")));
+    menu.Items.Add(item(L.T("Delete"), "trash", () => AskDelete([photo]), (Brush)FindResource("Red")));
     return menu;
   }
 

@@ -225,7 +225,7 @@ public partial class PanelWindow : Window
         return number > 0 ? $"{abbreviation} {number}" : abbreviation;
     }
 
-    UIElement FileTile(LocalPhoto photo, int number, double side)
+    internal UIElement FileTile(LocalPhoto photo, int number, double side)
     {
         var kind = FileKinds.Of(photo.DisplayName ?? "");
 
@@ -468,7 +468,7 @@ public partial class PanelWindow : Window
     }
 
     /// <summary>Decoded once, then shared by everything that asks for this size of this file.</summary>
-    static BitmapSource? Thumb(string path, int width)
+    internal static BitmapSource? Thumb(string path, int width)
     {
         if (Thumbs.TryGetValue((path, width), out var cached)) return cached;
         if (!File.Exists(path)) return null;

@@ -18,7 +18,7 @@ public partial class PanelWindow : Window
     SettingsList.Children.Clear();
     var personal = _spaces.Personal;
     var s = personal.Settings;
-    var paired = personal.Phase == Phase.Paired;
+    var paired = personal.Phase == Phase.Ready;
 
     if (paired)
     {
@@ -77,7 +77,9 @@ public partial class PanelWindow : Window
       SettingsList.Children.Add(Group(null, null, phones.Select(phone => Row("iphone", L.T("Device Paired"), phone?.Name ?? L.T("Your phone"),
         Plain(L.T("Remove"), () => Ask(phone is { } @do
           ? new ConfirmRequest(ConfirmKind.RemovePhone, personal, new List<LocalPhoto>(), Page.Settings, null, @do)
-          : new ConfirmRequest(ConfirmKind.Unpair, personal, new List<LocalPhoto>(), Page.Settings, null)), red: true))).ToArray()));
+          : new ConfirmRequest(ConfirmKind.Unpair, personal, new List<LocalPhoto>(), Page.Settings, null)), red: true)))
+        // The last row shows a fresh code on the Add Phone page, so one more phone can pair.
+        .Append(Tap("plus", L.T("Add Phone…"), () => { _ = personal.PrepareAdditionalPairing(); GoTo(Page.AddPhone); }, chevron: true)).ToArray()));
     }
 
     // The build is read once, so the version row and the support mail subject always match.
@@ -139,7 +141,7 @@ public partial class PanelWindow : Window
 
   Button KeepPicker(int days)
   {
-    Button button = PickerButton(Other(days), L.T("Keep Photos"));
+    Button button = PickerButton(KeepLabel(days), L.T("Keep Photos"));
     button.Click += (_, _) =>
     {
       // Clicking the picker while its own menu is open closes the menu, so the button toggles.
@@ -149,7 +151,7 @@ public partial class PanelWindow : Window
       foreach (int option in new[] { 7, 30, 0 })
       {
         int choice = option;
-        stack.Children.Add(CheckRow(option == 0 ? "infinity" : "calendar", Other(option), option == days, () =>
+        stack.Children.Add(CheckRow(option == 0 ? "infinity" : "calendar", KeepLabel(option), option == days, () =>
         {
           CloseMenus();
           // Picking the value already in force does nothing.
@@ -158,7 +160,7 @@ public partial class PanelWindow : Window
       }
       var card = MenuCard(190, 16, new Thickness(6));
       card.Child = stack;
-      OpenMenuAt(card, button, "keep", flip: true, widen: true);
+      OpenMenuAt(card, button, "keep", below: true, alignRight: true);
       button.Tag = "open";
     };
     return button;
@@ -206,7 +208,7 @@ public partial class PanelWindow : Window
       }
       var card = MenuCard(190, 16, new Thickness(6));
       card.Child = stack;
-      OpenMenuAt(card, button, "language", flip: true, widen: true);
+      OpenMenuAt(card, button, "language", below: true, alignRight: true);
       button.Tag = "open";
     };
     return button;

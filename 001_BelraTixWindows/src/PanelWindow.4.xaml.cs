@@ -20,6 +20,11 @@ public partial class PanelWindow : Window
 {
     private sealed partial class bn
     {
+        public PanelWindow qk;
+        public TextBox name;
+        public TextBox member;
+        public SheetParts parts;
+
         /// <summary>
         /// Creates the workspace, then leaves the sheet for the invite page. Any failure keeps the
         /// sheet open and shows a connection message.

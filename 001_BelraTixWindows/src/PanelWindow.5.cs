@@ -237,6 +237,9 @@ public partial class PanelWindow
         if (Selected is { } photo && !_draggingOut) ViewFullSize(photo);
     }
 
+    // Where a drag-out of the preview is measured from, as a grid cell's press records it for its own.
+    private void Preview_MouseDown(object sender, MouseButtonEventArgs e) => _dragStart = e.GetPosition(this);
+
     // Dragging the open photo out hands the file itself over, the way dragging a file out of
     // Explorer does, into a folder, an e-mail or a chat.
     private void Preview_MouseMove(object sender, MouseEventArgs e)

@@ -216,85 +216,45 @@ public partial class PanelWindow
     // Create a workspace: a name, and your name for it when it's your account's first one.
     void BuildCreate()
     {
-        // The confirm lambda captures parts before SheetFrame returns it; it only runs on a click,
-        // by which time the real value is assigned.
-        SheetParts parts = null!;
+        // The create itself and the sheet's checks run in bn (it closes onto the new Space's
+        // invite page); this builds its frame and fields.
+        var sheet = new bn { qk = this };
+        SheetParts parts = SheetFrame(L.T("New Workspace"), L.T("End-to-end encrypted"), "\uE72E", L.T("Create"), sheet.ql);
         TextBox? name = null, member = null;
-        parts = SheetFrame(L.T("New Workspace"), L.T("End-to-end encrypted"), "\uE72E", L.T("Create"), async () =>
-        {
-            var workspace = name!.Text.Trim();
-            // With no field, because the account name is already known, the stored "MemberName"
-            // setting is used; an empty name is never saved.
-            var person = member?.Text ?? S.Get("MemberName", "");
-            if (person != "") { S.Set("MemberName", person); _spaces.MemberName = person; }
-            try
-            {
-                // The sheet closes onto the new Space's invite code (For members).
-                var code = await _spaces.Create(workspace, person);
-                CloseSheet();
-                // Closes the panel window after the sheet, then shows the invite code in a toast.
-                Close();
-                Toast.Show(L.Invited, Ink, code);
-            }
-            catch (Exception error)
-            {
-                ShowError(parts, error.Message);
-            }
-        });
         _sheetParts = parts;
         name = PanelField(parts.Fields, L.T("Workspace Name"), "");
         if (_spaces.KnownName == null)
             member = PanelField(parts.Fields, L.T("Your Name"), _spaces.MemberName);
-        name.TextChanged += (_, _) => RefreshCreate();
+        (sheet.parts, sheet.name, sheet.member) = (parts, name, member);
+        name.TextChanged += sheet.qn;
         if (member != null)
-            member.TextChanged += (_, _) => RefreshCreate();
-        RefreshCreate();
+            member.TextChanged += sheet.qo;
+        sheet.qm();
         // Deferred so focus is set after the sheet is shown and laid out.
-        Dispatcher.BeginInvoke((Func<bool>)(() => { name.Focus(); return true; }));
+        Dispatcher.BeginInvoke((Func<bool>)sheet.qp);
     }
 
     // Type a link or a code here to join a workspace.
     void BuildJoin()
     {
+        // Parsing, the checks and the join itself run in bo; this builds its frame and fields.
+        var sheet = new bo { qq = this };
         SheetParts parts = null!;
         TextBox? link = null, member = null;
         FrameworkElement memberField = null!;
         bool askName = false;
         parts = SheetFrame(L.T("Join Workspace"), L.T("End-to-end encrypted"), "\uE72E", L.T("Join"), async () =>
         {
-            var invite = link!.Text.Trim();
-            BelraTix.Core.Invite invited;
-            try { invited = Syncer.ParseInvite(invite); }
-            catch (Exception error) { ShowError(parts, error.Message); return; }
+            var invited = sheet.qr();
             // Already a member of this one: just open it instead of joining again.
-            var existing = _spaces.All.FirstOrDefault(workspace => workspace.Group == invited.Group);
+            var existing = _spaces.All.FirstOrDefault(workspace => invited != null && workspace.Workspace?.SpaceId == invited.SpaceId);
             if (existing != null)
             {
                 CloseSheet();
                 _spaces.Select(existing);
                 return;
             }
-            // Only a link that carries a code has that code checked; a link without one goes
-            // straight to Join.
-            if (invited.Code != null && !InviteCodes.IsCode(invited.Code))
-            {
-                ShowError(parts, L.T("That's not a valid BelraTix link."));
-                return;
-            }
-            var person = member?.Text ?? S.Get("MemberName", "");
-            if (person != "") { S.Set("MemberName", person); _spaces.MemberName = person; }
-            try
-            {
-                // Join gets the raw trimmed text, not the parsed invite.
-                await _spaces.Join(invite, person);
-                CloseSheet();
-                Close();
-                Toast.Show(L.Joined);
-            }
-            catch (Exception error)
-            {
-                ShowError(parts, error.Message);
-            }
+            await sheet.qv();
         });
         _sheetParts = parts;
         // The pending link fills the box once and is then cleared.
@@ -305,10 +265,11 @@ public partial class PanelWindow
         // changing the order of the PanelField calls changes which field this picks.
         memberField = (FrameworkElement)((Panel)parts.Fields).Children[1];
         askName = _spaces.KnownName == null;
-        link.TextChanged += (_, _) => RefreshJoin(memberField, askName);
-        member.TextChanged += (_, _) => RefreshJoin(memberField, askName);
-        RefreshJoin(memberField, askName);
-        Dispatcher.BeginInvoke((Func<bool>)(() => { link.Focus(); return true; }));
+        (sheet.link, sheet.member, sheet.parts, sheet.memberField, sheet.askName) = (link, member, parts, memberField, askName);
+        link.TextChanged += sheet.qx;
+        member.TextChanged += sheet.qy;
+        sheet.qw();
+        Dispatcher.BeginInvoke((Func<bool>)sheet.qz);
     }
 
     // Rename a space, in its own sheet like Create a workspace, with a box that already holds its name.

@@ -335,7 +335,7 @@ public partial class PanelWindow : Window
             var membersInvite = _membersInvitePending ?? info?.MembersInvite ?? true;
             SpaceList.Children.Add(Group(null, L.T("When this is off, only you can invite people."),
                             Row("people", L.T("Members Can Invite"), null,
-                                Switch(membersInvite, on => _ = SetMembersCanInvite(engine, on), announce: L.T("Members Can Invite")), null, false)));
+                                Switch(membersInvite, on => _ = SetMembersCanInvite(engine, on), name: L.T("Members Can Invite")), null, false)));
         }
 
         // The lifted comparison is false when info or Me is null, so the entry appears only once
@@ -347,10 +347,10 @@ public partial class PanelWindow : Window
         if (mine) leave.Add(Tap("pencil", L.T("Rename…"), () => OpenSheet(Sheet.Rename)));
         var sharedCount = engine.Photos.Count;
         // With nothing shared the entry is disabled and says so instead of showing a count.
-        leave.Add(Tap("trash", L.T("Clear All…"), () => AskClear(engine, Page.Workspace), destructive: true, badge: sharedCount > 0 ? $"{sharedCount}" : L.T("Nothing to Clear"), enabled: sharedCount > 0));
+        leave.Add(Tap("trash", L.T("Clear All…"), () => AskClear(engine, Page.Workspace), red: true, value: sharedCount > 0 ? $"{sharedCount}" : L.T("Nothing to Clear"), enabled: sharedCount > 0));
         // The owner is the only one who can take the workspace down, and the sign says so;
         // everyone else leaves it.
-        leave.Add(Tap(mine ? "trash" : "exit", mine ? L.T("Delete Workspace…") : L.T("Leave Workspace…"), () => Ask(new(ConfirmKind.LeaveWorkspace, engine)), destructive: true));
+        leave.Add(Tap(mine ? "trash" : "exit", mine ? L.T("Delete Workspace…") : L.T("Leave Workspace…"), () => Ask(new(ConfirmKind.LeaveWorkspace, engine, [], Page.Workspace)), red: true));
         SpaceList.Children.Add(Group(L.T("Workspace"),
             L.T("What you sent is deleted for everyone; what others sent only leaves this PC."), leave.ToArray()));
         if (_workspaceError is { } workspaceError)

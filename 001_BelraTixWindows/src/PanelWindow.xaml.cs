@@ -32,7 +32,7 @@ namespace BelraTix.Windows;
 /// </summary>
 public partial class PanelWindow : Window
 {
-    private readonly Spaces _spaces = Spaces.Shared;
+    private readonly Spaces _spaces;
     private ConfirmRequest? _confirm;
     private ItemFilter _filter;
     private HotKeyAction? _recording;
@@ -42,7 +42,7 @@ public partial class PanelWindow : Window
     private global::Windows.UI.ViewManagement.UISettings? _uiSettings;
     private SyncEngine? _settingsWorkspace;
     private (Page, SyncEngine)? _builtSpacePage;
-    private (string, string)? _invite;
+    private (string Url, string Code)? _invite;
     private string? _inviteError;
     private string? _copiedWhat;
     private string? _deviceCode;
@@ -380,7 +380,7 @@ public partial class PanelWindow : Window
     public void CopyLatest()
     {
         // Unpaired, there is nothing to copy, so the panel opens instead.
-        if (_engine.Phase != Phase.Paired) { ShowPanel(); return; }
+        if (_engine.Phase != Phase.Ready) { ShowPanel(); return; }
         var latest = Everything.FirstOrDefault(p => !p.FileMissing);
         // Nothing on disk to copy gets a beep and no message.
         if (latest == null) { SystemSounds.Beep.Play(); return; }
@@ -393,7 +393,7 @@ public partial class PanelWindow : Window
     {
         // The panel is shown even when unpaired, but the picker opens only when paired.
         if (!IsVisible) ShowPanel();
-        if (_engine.Phase != Phase.Paired) return;
+        if (_engine.Phase != Phase.Ready) return;
         if (_page != Page.Home) GoTo(Page.Home);
         // ContextIdle runs after higher-priority dispatcher work such as layout and rendering, so
         // the picker opens over a panel already showing Home.
