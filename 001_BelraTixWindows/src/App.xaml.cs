@@ -292,7 +292,7 @@ public partial class App : Application
         }
         // The panel also opens on a normal start while nothing is paired and there are no
         // workspaces, so there is something to act on.
-        if (args.Has("--first-run") || (_engine.Phase != Phase.Paired && _spaces.Workspaces.Count == 0))
+        if (args.Has("--first-run") || (_engine.Phase != Phase.Ready && _spaces.Workspaces.Count == 0))
         {
             _panel.ShowPanel();
             if (args.Has("--first-run"))
@@ -500,8 +500,8 @@ public partial class App : Application
         if (_panel == null) return;
         switch (action)
         {
-            case HotKeyAction.Toggle: _panel.Toggle(); break;
-            case HotKeyAction.Copy: _panel.CopyLatest(); break;
+            case HotKeyAction.Open: _panel.Toggle(); break;
+            case HotKeyAction.CopyLatest: _panel.CopyLatest(); break;
             case HotKeyAction.Upload: _panel.UploadFiles(); break;
             case HotKeyAction.UploadClipboard: _panel.UploadClipboard(); break;
         }
@@ -517,9 +517,9 @@ public partial class App : Application
         [
             new TrayMenu.Item("upload", L.T("Upload Files…"), Accel(HotKeyAction.Upload), () => Perform(HotKeyAction.Upload)),
             new TrayMenu.Item("clipboard", L.T("Upload Clipboard Item"), Accel(HotKeyAction.UploadClipboard), () => Perform(HotKeyAction.UploadClipboard)),
-            new TrayMenu.Item("copy", L.T("Copy Latest Item"), Accel(HotKeyAction.Copy), () => Perform(HotKeyAction.Copy)),
+            new TrayMenu.Item("copy", L.T("Copy Latest Item"), Accel(HotKeyAction.CopyLatest), () => Perform(HotKeyAction.CopyLatest)),
             TrayMenu.Item.Separator,
-            new TrayMenu.Item("panel", L.T("Open BelraTix"), Accel(HotKeyAction.Toggle), () => _panel.ShowPanel()),
+            new TrayMenu.Item("panel", L.T("Open BelraTix"), Accel(HotKeyAction.Open), () => _panel.ShowPanel()),
             new TrayMenu.Item(_widget?.IsVisible == true ? "check" : "", L.T("Show Desktop Widget"), null,
                 () => SwitchWidget(_widget?.IsVisible != true)),
             TrayMenu.Item.Separator,

@@ -41,7 +41,7 @@ namespace BelraTix.Windows
                 options.SetBeforeBreadcrumb(static (_, _) => null);
 
                 // Every integration that could collect data on its own is switched off:
-                options.Experimental.EnableLogs = false;
+                options.EnableLogs = false;
                 options.DisableDiagnosticSourceIntegration();
                 options.DisableSystemDiagnosticsMetricsIntegration();
                 options.DisableSentryHttpMessageHandler = true;       // HTTP tracing and breadcrumbs

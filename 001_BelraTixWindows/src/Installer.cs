@@ -145,6 +145,9 @@ internal static class Installer
         catch { }
         try { Registry.CurrentUser.DeleteSubKeyTree(LinkKey, false); }
         catch { }
+        // What the notifications registered for this program to be called back on a click.
+        try { Microsoft.Toolkit.Uwp.Notifications.ToastNotificationManagerCompat.Uninstall(); }
+        catch { }
         try { File.Delete(ShortcutPath); } catch { }
         try { File.Delete(SendToPath); } catch { }
         try { Directory.Delete(DataDirectory, true); } catch { }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using System.Resources;
 using System.Windows.Markup;
@@ -12,7 +13,8 @@ namespace BelraTix.Windows;
 /// language a sentence is in.
 internal static partial class L
 {
-    private static readonly ResourceManager Strings = new("BelraTix.Windows.Strings", typeof(L).Assembly);
+    // A table can't hold two keys that differ only in case, so those share one entry.
+    private static readonly ResourceManager Strings = new("BelraTix.Windows.Strings", typeof(L).Assembly) { IgnoreCase = true };
 
     private static string ChoicePath => Path.Combine(Installer.DataDirectory, "language.txt");
 

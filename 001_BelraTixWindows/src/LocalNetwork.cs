@@ -146,7 +146,7 @@ internal sealed class LocalNetwork : IDisposable
 
     private void Update()
     {
-        var next = _personal.Phase == Phase.Works ? _personal.SpaceId : null;
+        var next = _personal.Phase == Phase.Ready ? _personal.SpaceId : null;
         if (next == _space)
             // The timer may still need to restart DNS-SD after a failure.
             if (next is null || (_receiver is not null && _advertiser?.Failed != true)) return;
