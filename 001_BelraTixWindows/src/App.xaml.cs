@@ -14,7 +14,8 @@ namespace BelraTix.Windows;
 
 public partial class App : Application
 {
-    private static readonly Uri ServerUrl = new("https://api.relay-service.example");
+    // BELRATIX_SERVER points the app at another relay, such as the stand-in on this machine.
+    private static readonly Uri ServerUrl = new(Environment.GetEnvironmentVariable("BELRATIX_SERVER") ?? "https://api.relay-service.example");
 
     private Mutex? _instance;
     private EventWaitHandle? _showSignal;
