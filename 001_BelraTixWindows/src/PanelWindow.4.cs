@@ -89,7 +89,7 @@ public partial class PanelWindow : Window
       Row("info", L.T("Version"), null,
           new TextBlock { Text = $"{Installer.Version} ({build})",
             Foreground = (Brush)FindResource("TextSecondary") }),
-      Tap("mail", L.T("Contact Support"), () => OpenUrl("mailto:support@photoshare.example?subject=" +
+      Tap("mail", L.T("Contact Support"), () => OpenUrl("mailto:" + SupportAddress + "?subject=" +
         Uri.EscapeDataString($"BelraTix for Windows {Installer.Version} ({build})")), external: true),
       Tap("shield", L.T("Privacy Policy"), () => OpenUrl(PrivacyPolicy), external: true)));
     SettingsList.Children.Add(Group(null, null, Tap("", L.T("Quit BelraTix"), () => Application.Current.Shutdown(), red: true, center: true)));

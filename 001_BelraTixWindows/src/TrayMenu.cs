@@ -6,8 +6,8 @@ using System.Windows.Interop;
 
 namespace BelraTix.Windows;
 
-// The tray icon's right-click menu: a WPF context menu at the pointer, in the panel's palette,
-// each item with its glyph and its shortcut.
+// The tray icon's right-click menu: a WPF context menu at the pointer, in the panel's palette
+// (App.xaml's menu styles), each item with its glyph and its shortcut.
 internal sealed class TrayMenu
 {
     public sealed record Item(string Glyph, string Text, string? Accelerator, Action? Action)
@@ -22,8 +22,6 @@ internal sealed class TrayMenu
 
     public TrayMenu()
     {
-        _menu.SetResourceReference(Control.BackgroundProperty, "Card");
-        _menu.SetResourceReference(Control.ForegroundProperty, "Text");
         // A menu opened from the tray belongs to no foreground window, and then a click
         // elsewhere doesn't close it. Its own popup is brought forward for that.
         _menu.Opened += (_, _) =>
@@ -48,8 +46,6 @@ internal sealed class TrayMenu
                 InputGestureText = item.Accelerator ?? "",
                 Icon = new Glyph { Kind = item.Glyph, Size = 16 },
             };
-            // The theme's own menu text is dark; the card under it is not.
-            entry.SetResourceReference(Control.ForegroundProperty, "Text");
             var action = item.Action;
             entry.Click += (_, _) => action?.Invoke();
             _menu.Items.Add(entry);

@@ -90,6 +90,15 @@ sealed class Phone
         return new Phone(new SyncApi(code.Server, claimed.DeviceToken), new PhotoCipher(code.Key), claimed.DeviceId);
     }
 
+    /// <summary>Starts the PC as App does and pairs a phone with it; returns once the PC is Ready.</summary>
+    public static async Task<Phone> PairWith(Pc pc, string name = "Test Phone")
+    {
+        await pc.Spaces.StartAll();
+        var phone = await Pair(pc.Engine.PairingCode!, name);
+        await Wait.Until(() => pc.Engine.Phase == Phase.Ready, "the PC to see the phone");
+        return phone;
+    }
+
     public async Task<Guid> SendPhoto(byte[] jpeg)
     {
         var id = Guid.NewGuid();
@@ -117,6 +126,17 @@ static class Wait
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException($"Timed out waiting for {what}.");
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>The same for a condition that asks the relay.</summary>
+    public static async Task Until(Func<Task<bool>> condition, string what, int seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await condition())
         {
             if (DateTime.UtcNow > end) throw new TimeoutException($"Timed out waiting for {what}.");
             await Task.Delay(50);
