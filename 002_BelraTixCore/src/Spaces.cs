@@ -137,7 +137,9 @@ public sealed class Spaces
         Changed?.Invoke();
     }
 
-    public async Task Create(string name, string memberName)
+    public Task Create(string name, string memberName) => Adding(() => CreateHere(name, memberName));
+
+    private async Task CreateHere(string name, string memberName)
     {
         // The photo key is made here and only goes into the local credentials; the server is never
         // sent it.
@@ -170,7 +172,9 @@ public sealed class Spaces
         if (entry.AccountLinked) await SyncAccount();
     }
 
-    public async Task Join(WorkspaceInvite invite, string memberName)
+    public Task Join(WorkspaceInvite invite, string memberName) => Adding(() => JoinHere(invite, memberName));
+
+    private async Task JoinHere(WorkspaceInvite invite, string memberName)
     {
         // Rejected before any server call, so no second member is made for this PC.
         if (_workspaces.Any(e => e.Workspace.SpaceId == invite.SpaceId))
@@ -198,14 +202,33 @@ public sealed class Spaces
     // yet, and set the account's own name here to the one the account holds.
     private bool _syncingAccount;
     private bool _syncAgain;
+    private TaskCompletionSource? _syncRun;
+    // Set while a workspace is created or joined here and not yet stored: the server already lists
+    // it for the account, so a sync run meanwhile would join it a second time. A run already going
+    // is let finish first.
+    private bool _adding;
+
+    private async Task Adding(Func<Task> work)
+    {
+        _adding = true;
+        try
+        {
+            if (_syncRun is { } running) await running.Task;
+            await work();
+        }
+        finally { _adding = false; }
+        // The sync asked for meanwhile runs now.
+        if (_syncAgain) await SyncAccount();
+    }
 
     public async Task SyncAccount()
     {
         if (Personal.PairedCredentials is not { } personal) return;
         // A call made during a run does not start a second run. It asks the running loop for one
         // more pass.
-        if (_syncingAccount) { _syncAgain = true; return; }
+        if (_syncingAccount || _adding) { _syncAgain = true; return; }
         _syncingAccount = true;
+        var run = _syncRun = new(TaskCreationOptions.RunContinuationsAsynchronously);
         try
         {
             do
@@ -250,9 +273,9 @@ public sealed class Spaces
                 foreach (var engine in _workspaces.Where(w =>
                     result.Linked.Any(l => l.SpaceId == w.Workspace.SpaceId)).ToList())
                     await engine.RefreshInfo();
-            } while (_syncAgain);
+            } while (_syncAgain && !_adding);
         }
-        finally { _syncingAccount = false; }
+        finally { _syncingAccount = false; run.TrySetResult(); }
     }
 
     public async Task SetAutoDelete(bool on)
