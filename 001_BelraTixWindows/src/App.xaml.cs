@@ -749,7 +749,7 @@ public partial class App : Application
         _local?.Dispose();
         _hotKeys?.Dispose();
         if (_spaces != null) foreach (var engine in _spaces.All) engine.ShutDown();
-        if (_tray != null) { _tray.Visible = false; _tray.Dispose(); }
+        _tray?.Dispose();
         // The mutex is never released explicitly. A relaunched copy waiting on it takes it as
         // abandoned once this process has ended.
         _instance?.Dispose();

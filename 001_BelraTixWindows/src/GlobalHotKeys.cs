@@ -25,10 +25,10 @@ internal sealed class GlobalHotKeys : IDisposable
     [DllImport("user32.dll")]
     private static extern bool UnregisterHotKey(nint hwnd, int id);
 
-    [DllImport("user32.dll")]
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int ToUnicodeEx(uint key, uint scan, byte[] state, [Out] char[] text, int size, uint flags, nint layout);
 
-    [DllImport("user32.dll")]
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern uint MapVirtualKeyEx(uint code, uint mapType, nint layout);
 
     [DllImport("user32.dll")]

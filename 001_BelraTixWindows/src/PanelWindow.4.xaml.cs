@@ -127,6 +127,9 @@ public partial class PanelWindow : Window
                 {
                     var spaces = qq._spaces;
                     var joined = await spaces.InviteFromCode(shortCode, reach);
+                    // Already a member of this one: just open it, as BuildJoin does for a full invite.
+                    var existing = spaces.All.FirstOrDefault(workspace => workspace.Workspace?.SpaceId == joined.SpaceId);
+                    if (existing != null) { qq.CloseSheet(); spaces.Select(existing); return; }
                     await spaces.Join(joined, Clean(member.Text));
                 }
                 qq.CloseSheet();

@@ -91,6 +91,9 @@ public partial class PanelWindow
 
     private void OnCellClick(LocalPhoto photo, List<LocalPhoto> photos)
     {
+        // The viewer covers the grid, so a click while it is up is the release that ends the
+        // double-click which opened it.
+        if (ViewerShown) return;
         var mods = Keyboard.Modifiers;
         var extend = mods.HasFlag(ModifierKeys.Shift) || mods.HasFlag(ModifierKeys.Control);
         if (!_selecting && !extend)
