@@ -119,15 +119,11 @@ public partial class PanelWindow : Window
                 {
                     await qq._spaces.AddThisDevice(device);
                 }
-                else if (invite != null)
-                {
-                    await qq._spaces.Join(invite, Clean(member.Text));
-                }
-                else if (shortCode != null)
+                else if (invite != null || shortCode != null)
                 {
                     var spaces = qq._spaces;
-                    var joined = await spaces.InviteFromCode(shortCode, reach);
-                    // Already a member of this one: just open it, as BuildJoin does for a full invite.
+                    var joined = invite ?? await spaces.InviteFromCode(shortCode, reach);
+                    // Already a member of this one: just open it instead of joining again.
                     var existing = spaces.All.FirstOrDefault(workspace => workspace.Workspace?.SpaceId == joined.SpaceId);
                     if (existing != null) { qq.CloseSheet(); spaces.Select(existing); return; }
                     await spaces.Join(joined, Clean(member.Text));

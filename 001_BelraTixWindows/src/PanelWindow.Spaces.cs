@@ -243,19 +243,7 @@ public partial class PanelWindow
         TextBox? link = null, member = null;
         FrameworkElement memberField = null!;
         bool askName = false;
-        parts = SheetFrame(L.T("Join Workspace"), L.T("End-to-end encrypted"), "\uE72E", L.T("Join"), async () =>
-        {
-            var invited = sheet.qr();
-            // Already a member of this one: just open it instead of joining again.
-            var existing = _spaces.All.FirstOrDefault(workspace => invited != null && workspace.Workspace?.SpaceId == invited.SpaceId);
-            if (existing != null)
-            {
-                CloseSheet();
-                _spaces.Select(existing);
-                return;
-            }
-            await sheet.qv();
-        });
+        parts = SheetFrame(L.T("Join Workspace"), L.T("End-to-end encrypted"), "\uE72E", L.T("Join"), sheet.qv);
         _sheetParts = parts;
         // The pending link fills the box once and is then cleared.
         link = PanelField(parts.Fields, L.T("Link or 6-Digit Code"), _pendingLink ?? "", paste: true);
