@@ -244,7 +244,8 @@ public sealed class SyncApi
 
     /// <summary>
     /// The server's event stream (GET /v1/events), one event at a time. It doesn't go
-    /// through Send, whose fixed timeout would end a long-lived connection.
+    /// through Send, whose fixed timeout would end a long-lived connection. The first event,
+    /// "open", comes once the server holds the stream.
     /// </summary>
     public async IAsyncEnumerable<ServerEvent> Events([System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancel)
     {
@@ -253,6 +254,7 @@ public sealed class SyncApi
 
         using var response = await Shared.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cancel);
         await Check(response);
+        yield return new ServerEvent("open", null);
         await using var stream = await response.Content.ReadAsStreamAsync(cancel);
         using var reader = new StreamReader(stream);
         string? eventName = null;

@@ -599,10 +599,11 @@ public sealed partial class SyncEngine
                 try
                 {
                     await using var events = api.Events(cancel).GetAsyncEnumerator(cancel);
-                    // The first read of the event stream starts before the flush and catch-up, so
-                    // the stream is already open while catching up. Changes announced in the
-                    // meantime wait in it and are handled once catch-up is done, instead of
+                    // The event stream is opened before the flush and catch-up, and its next read
+                    // started, so the stream is already open while catching up. Changes announced
+                    // in the meantime wait in it and are handled once catch-up is done, instead of
                     // slipping between the catch-up and the subscription.
+                    await events.MoveNextAsync();
                     var first = events.MoveNextAsync();
                     await _changeQueue.Flush(api);
                     // Resets the throttle so the changes set aside are tried again on this
