@@ -18,6 +18,10 @@ public sealed class LocalLibrary
 
     private readonly Action<IReadOnlyCollection<Guid>>? _forgotten;
 
+    // A free name is chosen and taken in one step, so two items saved at once (an arrival beside an
+    // import, in the same second) never get the same file.
+    private static readonly Lock Naming = new();
+
     /// <summary>
     /// SHA-256 as 64 lowercase hex characters; HasContent compares these strings exactly, so any
     /// other casing would never match.
@@ -166,11 +170,15 @@ public sealed class LocalLibrary
     public LocalPhoto Save(Guid id, DateTimeOffset createdAt, byte[] jpeg, byte[] thumb, bool archived = false, string? originalHash = null, Guid? sender = null)
     {
         var kind = Folder("Photos");
-        var name = Path.Combine("Photos", UniqueName(createdAt, kind));
-        var path = Path.Combine(PhotosDirectory, name);
-        // File, then thumbnail, then metadata: if the process stops midway, no metadata points at
-        // a file that was never written.
-        Storage.WriteAtomic(path, jpeg);
+        string name, path;
+        lock (Naming)
+        {
+            name = Path.Combine("Photos", UniqueName(createdAt, kind));
+            path = Path.Combine(PhotosDirectory, name);
+            // File, then thumbnail, then metadata: if the process stops midway, no metadata points at
+            // a file that was never written.
+            Storage.WriteAtomic(path, jpeg);
+        }
         File.SetCreationTime(path, createdAt.LocalDateTime);
         File.SetLastWriteTime(path, createdAt.LocalDateTime);
 
@@ -191,10 +199,14 @@ public sealed class LocalLibrary
     {
         var safe = FileNames.Safe(name, "File");
         var kind = LibraryFolder.For(safe);
-        // A clash adds a number before the extension: "a.pdf", then "a 2.pdf", "a 3.pdf".
-        var stored = Path.Combine(kind, UniqueFileName(safe, Folder(kind)));
-        var path = Path.Combine(PhotosDirectory, stored);
-        Storage.WriteAtomic(path, data);
+        string stored, path;
+        lock (Naming)
+        {
+            // A clash adds a number before the extension: "a.pdf", then "a 2.pdf", "a 3.pdf".
+            stored = Path.Combine(kind, UniqueFileName(safe, Folder(kind)));
+            path = Path.Combine(PhotosDirectory, stored);
+            Storage.WriteAtomic(path, data);
+        }
         var markMissing = false;
         var incoming = fromAnotherDevice || sender is not null;
         if (incoming)

@@ -18,6 +18,8 @@ static class Home
         var home = Directory.CreateTempSubdirectory("belratix-home-").FullName;
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        // Made here, since a Pictures folder that doesn't exist is named as "" and the folders would land in the working folder.
+        Directory.CreateDirectory(Path.Combine(home, "Pictures"));
     }
 }
 
