@@ -91,6 +91,7 @@ internal static class Installer
             // prompt is asking about, not an idle one.
             foreach (var other in Process.GetProcessesByName("BelraTix")
                          .Where(p => p.Id != Environment.ProcessId))
+                using (other)
                 try
                 {
                     if (string.Equals(other.MainModule?.FileName, InstalledExe,
@@ -161,7 +162,11 @@ internal static class Installer
 
     public static bool OpensAtLogin
     {
-        get => Registry.CurrentUser.OpenSubKey(RunKey)?.GetValue("BelraTix") is not null;
+        get
+        {
+            using var key = Registry.CurrentUser.OpenSubKey(RunKey);
+            return key?.GetValue("BelraTix") is not null;
+        }
         set
         {
             using var key = Registry.CurrentUser.CreateSubKey(RunKey)!;

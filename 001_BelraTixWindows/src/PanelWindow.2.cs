@@ -442,10 +442,10 @@ public partial class PanelWindow : Window
     {
         if (code == null) { target.Source = null; return; }
         // the phone keeps polling for a pairer; redrawing the same code every few seconds only blinks it
-        if (code == _shownCode && target.Source != null) return;
-        // _shownCode is shared by both QR images. A target still showing a picture is redrawn only
-        // when the code changes.
-        _shownCode = code;
+        if (code == target.Tag as string && target.Source != null) return;
+        // Each QR image keeps the code it shows in its Tag. A target still showing a picture is
+        // redrawn only when its own code changes.
+        target.Tag = code;
         target.Source = QrBitmap(code);
     }
 

@@ -202,7 +202,7 @@ public partial class PanelWindow
     {
         var picked = Picked.Where(p => !p.FileMissing).ToList();
         if (picked.Count == 0) { ShowToast(Unavailable, false); return; }
-        if (picked.Count == 1) CopyPhoto(picked[0]);
+        if (picked.Count == 1) { CopyAndSay(picked[0]); return; }
         else
         {
             var files = new StringCollection();
@@ -213,7 +213,7 @@ public partial class PanelWindow
             // list is what Explorer pastes as files.
             System.Windows.Clipboard.SetDataObject(data, true);
         }
-        ShowToast(picked.Count == 1 ? L.T("Copied") : L.F("Copied {0}", picked.Count), true);
+        ShowToast(L.F("Copied {0}", picked.Count), true);
     }
 
 

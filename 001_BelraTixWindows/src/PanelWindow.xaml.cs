@@ -64,7 +64,6 @@ public partial class PanelWindow : Window
     private bool _selecting;
     private Guid? _anchorId;
     private int _pollStart;
-    private string? _shownCode;
     private bool _moving;
     private System.Windows.Point _dragStart;
     private bool _draggingOut;

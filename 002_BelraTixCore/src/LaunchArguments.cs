@@ -58,7 +58,7 @@ public sealed class LaunchArguments
                 linkAt >= 0 ? linkAt + 1 < args.Count && IsLink(args[linkAt + 1]) ? args[linkAt + 1] : null
                 : args.FirstOrDefault(IsLink), true, [], []);
 
-        var send = args.SkipWhile(a => a != "--send").Skip(1)
+        var send = (args.Contains("--send") ? args.SkipWhile(a => a != "--send").Skip(1) : args)
             .Where(a => !a.StartsWith("--", StringComparison.Ordinal)).ToList();
         var switches = args.Where(a => a.StartsWith("--", StringComparison.Ordinal))
             .ToHashSet(StringComparer.Ordinal);

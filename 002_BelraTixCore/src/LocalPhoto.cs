@@ -12,6 +12,6 @@ public sealed record LocalPhoto(
     // yours and don't ask.
     public bool NeedsOpenConfirmation => 
            IsFile 
-        && (Sender != null || Unmarked) 
-        && RiskyFiles.IsRisky(DisplayName ?? PhotoPath);
+        && (Sender != null 
+            || (Unmarked && RiskyFiles.IsRisky(DisplayName ?? PhotoPath)));
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Threading.Channels;
@@ -191,7 +192,7 @@ public sealed class SyncApi
         req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
         // The time is converted to UTC and cut to whole seconds with a literal Z. For example,
         // 14:30:15.7 at +02:00 is sent as 12:30:15Z.
-        if (takenAt.HasValue) req.Headers.Add("X-Taken-At", takenAt.Value.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+        if (takenAt.HasValue) req.Headers.Add("X-Taken-At", takenAt.Value.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
         await Send(req, Backoff.Transfer(envelope.LongLength));
     }
 

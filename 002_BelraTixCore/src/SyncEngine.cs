@@ -478,6 +478,9 @@ public sealed partial class SyncEngine
     {
         var secret = PairingPayload.RandomSecret();
         var expiry = await TryGet(() => new SyncApi(creds).RefreshPairing(secret));
+        // A failure gives the default time. A secret the server didn't take can't pair, so the
+        // code and its expiry stay, and the watcher tries again on its next pass.
+        if (expiry == default) return;
         OnContext(() =>
         {
             PairingExpiresAt = expiry;
@@ -1693,8 +1696,9 @@ public sealed partial class SyncEngine
         OnContext(() =>
         {
             // Nothing happens when the state doesn't change, so a running grace timer isn't
-            // restarted.
-            if (IsOnline == online)
+            // restarted. IsOnline starts false, so a first failure before any connection still
+            // starts one.
+            if (IsOnline == online && (online || !LooksOnline || _grace is { IsCancellationRequested: false }))
             {
                 return;
             }

@@ -54,5 +54,6 @@ public class CodeTests
         var send = LaunchArguments.Parse(["--send", "a.jpg", "--portable", "b.pdf"]);
         Assert.Equal(["a.jpg", "b.pdf"], send.Send);
         Assert.True(send.Has("--portable") && !send.IsLinkLaunch);
+        Assert.Equal(["c.png", "d.mov"], LaunchArguments.Parse(["c.png", "--portable", "d.mov"]).Send);
     }
 }

@@ -60,6 +60,22 @@ public class ErrorTests
         Assert.False(pc.Engine.IsOnline);
     }
 
+    [Fact]
+    public async Task A_PC_that_cant_reach_the_relay_from_its_start_shows_offline_after_the_grace()
+    {
+        var relay = await RelayHost.Start();
+        var pc = new Pc(relay.Url);
+        await Phone.PairWith(pc);
+        pc.Dispose();
+        await relay.DisposeAsync();
+
+        using var again = new Pc(relay.Url, data: pc.Data);
+        await again.Spaces.StartAll();
+        Assert.Equal(Phase.Ready, again.Engine.Phase);
+        await Wait.Until(() => !again.Engine.LooksOnline, "the PC to show offline");
+        Assert.False(again.Engine.IsOnline);
+    }
+
     /// <summary>What the engine keeps set aside for later, as saved.</summary>
     private static string SetAside(Pc pc)
     {

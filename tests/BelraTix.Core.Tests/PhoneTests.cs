@@ -20,6 +20,12 @@ public class PhoneTests
         Assert.Equal(["Pixel"], pc.Engine.Phones.Select(p => p.Name));
         var refused = await Assert.ThrowsAsync<HttpFailure>(() => second.Api.Devices());
         Assert.Equal(401, refused.Status);
+
+        // A fresh code the relay never took is not shown.
+        var shown = pc.Engine.PairingCode;
+        await relay.DisposeAsync();
+        await pc.Engine.PrepareAdditionalPairing();
+        Assert.Equal(shown, pc.Engine.PairingCode);
     }
 
     [Fact]

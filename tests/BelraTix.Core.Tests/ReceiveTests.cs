@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using ImageMagick;
 
 namespace BelraTix.Core.Tests;
@@ -16,7 +17,10 @@ public class ReceiveTests
         pc.Engine.PhotoArrived += (item, _, _) => arrived.Add(item.Id);
         pc.Engine.ItemReceived += (item, sender, _) => received.Add((item.Id, sender));
 
-        // Phones send what the camera made; the library keeps photos as JPEGs.
+        // Phones send what the camera made; the library keeps photos as JPEGs. The time it was taken
+        // goes out in one form whatever the sender's calendar.
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        var sentAt = DateTimeOffset.UtcNow.AddSeconds(-1);
         using var picture = new MagickImage(new MagickColor(10, 200, 30), 40, 30) { Format = MagickFormat.Png };
         var photoId = await phone.SendPhoto(picture.ToByteArray());
         var pdf = "%PDF-1.4 report"u8.ToArray();
@@ -30,6 +34,7 @@ public class ReceiveTests
             Assert.Equal(MagickFormat.Jpeg, saved.Format);
             Assert.Equal((40u, 30u), (saved.Width, saved.Height));
         }
+        Assert.InRange(photo.CreatedAt, sentAt, DateTimeOffset.UtcNow);
         Assert.True(file.IsFile);
         Assert.Equal("Report.pdf", file.DisplayName);
         Assert.Equal(pdf, File.ReadAllBytes(file.PhotoPath));

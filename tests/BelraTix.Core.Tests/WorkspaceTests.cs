@@ -142,6 +142,11 @@ public class WorkspaceTests
         Assert.True(owned.CanDeleteForEveryone(other));
         owned.Delete(other);
         await Wait.Until(() => bobs.Photos.All(p => p.Id != other.Id), "Ann's delete to reach Bob");
+
+        // A file from another member asks before it opens, whatever its kind.
+        await bobs.ImportFiles([("plan.pdf", "%PDF-1.4 plan"u8.ToArray())]);
+        await Wait.Until(() => owned.Photos.Any(p => p.IsFile), "Bob's file to reach Ann");
+        Assert.True(owned.Photos.Single(p => p.IsFile).NeedsOpenConfirmation);
     }
 
     [Fact]
