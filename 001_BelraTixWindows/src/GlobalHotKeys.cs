@@ -95,6 +95,8 @@ internal sealed class GlobalHotKeys : IDisposable
             foreach (var id in Shortcuts.All)
             {
                 var keys = Keys(id);
+                // Keys this layout types a character with stay the typist's, standard ones too.
+                if (TypesText(keys)) continue;
                 if (RegisterHotKey(_window.Handle, (int)id,
                     (uint)keys.Modifiers | NoRepeat, (uint)keys.Key))
                     _registered.Add(id);
@@ -166,6 +168,8 @@ internal sealed class GlobalHotKeys : IDisposable
 
     public void Reset(HotKeyAction action)
     {
+        // Standard keys another action has taken meanwhile stay with it: one key does one thing.
+        if (Shortcuts.UsedBy(_settings, Shortcuts.Standard(action), action) is not null) return;
         Shortcuts.Put(_settings, action, null);
         _settings.Save();
         if (_paused) { Changed?.Invoke(); return; }

@@ -357,6 +357,10 @@ public sealed class Spaces
         list.RemoveAll(e => e.SpaceId == entry.SpaceId);
         list.Add(entry);
         _store.Save(list);
+        // A workspace this PC is not in starts from a clean folder: one left from an earlier time
+        // in it, written to by its engine as it was forgotten, would start past the items it holds.
+        try { System.IO.Directory.Delete(Directory(entry.SpaceId), recursive: true); }
+        catch { }
         var engine = Make(entry);
         _workspaces.Add(engine);
         EngineAdded?.Invoke(engine);

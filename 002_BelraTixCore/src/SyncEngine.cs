@@ -602,12 +602,12 @@ public sealed partial class SyncEngine
                 try
                 {
                     await using var events = api.Events(cancel).GetAsyncEnumerator(cancel);
-                    // The event stream is opened before the flush and catch-up, and its next read
-                    // started, so the stream is already open while catching up. Changes announced
-                    // in the meantime wait in it and are handled once catch-up is done, instead of
-                    // slipping between the catch-up and the subscription.
+                    // The event stream is opened before the flush and catch-up, so the stream is
+                    // already open while catching up. Changes announced in the meantime wait in it
+                    // and are handled once catch-up is done, instead of slipping between the
+                    // catch-up and the subscription. Its next read starts only then: one still
+                    // pending when the catch-up fails would keep the connection past the dispose.
                     await events.MoveNextAsync();
-                    var first = events.MoveNextAsync();
                     await _changeQueue.Flush(api);
                     // Resets the throttle so the changes set aside are tried again on this
                     // connection's first catch-up.
@@ -623,7 +623,7 @@ public sealed partial class SyncEngine
                     {
                         OnContext(() => AccountChanged?.Invoke());
                     }
-                    var next = first;
+                    var next = events.MoveNextAsync();
                     while (await next)
                     {
                         var message = events.Current;

@@ -175,12 +175,17 @@ public class WorkspaceTests
         await ann.Spaces.Rename(owned, renamed);
         await Wait.Until(() => bobs.Name == renamed && cys.Name == renamed, "the others to see the new name");
 
-        // Cy leaves and the others see it; joined again, Cy is removed and forgets the workspace.
+        // Cy leaves and the others see it; joined again, Cy gets what was shared before, then is
+        // removed and forgets the workspace.
+        await owned.Import([Sample.Jpeg(40)]);
+        await Wait.Until(() => cys.Photos.Count == 1, "Ann's item to reach Cy");
         await cy.Spaces.Leave(cys);
         Assert.Empty(cy.Spaces.Workspaces);
         await Wait.Until(() => Sees(owned, "Ann", "Bob") && Sees(bobs, "Ann", "Bob"), "Cy to be gone");
+        await Task.Delay(500);    // a while later
         cys = await JoinByCode(cy, code, "Cy");
         await Wait.Until(() => Sees(owned, "Ann", "Bob", "Cy"), "Cy to be back");
+        await Wait.Until(() => cys.Photos.Count == 1, "Ann's item to reach Cy again");
         await ann.Spaces.Remove(owned.Info!.People.Single(p => p.Name == "Cy"), owned);
         await Wait.Until(() => Stored(cy).Count == 0 && cy.Spaces.Workspaces.Count == 0, "Cy to forget the workspace");
         Assert.Equal([$"You're no longer in {renamed}."], notices);
