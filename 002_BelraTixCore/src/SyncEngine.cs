@@ -1698,7 +1698,7 @@ public sealed partial class SyncEngine
             // Nothing happens when the state doesn't change, so a running grace timer isn't
             // restarted. IsOnline starts false, so a first failure before any connection still
             // starts one.
-            if (IsOnline == online && (online || !LooksOnline || _grace is { IsCancellationRequested: false }))
+            if (IsOnline == online && (online || _grace is { IsCancellationRequested: false }))
             {
                 return;
             }
